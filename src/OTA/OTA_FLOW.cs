@@ -124,7 +124,7 @@ namespace OTA
             public UInt32 len_rx = 0;
             public byte[] data_rx = new byte[DATA_SECTION_MAX_LEN];
         }
-        private read_t read = new read_t();
+        public read_t read = new read_t();
 
         public ota_step_t work_step = ota_step_t.OTA_IDLE;
 
@@ -568,7 +568,7 @@ namespace OTA
 
                         for (UInt32 i = 0; i < write.len; i++)
                         {
-                            write.data[i] = write.code.block_data[write.block].data[write.offset + i];
+                            write.data[i] = write.code.block_data[write.block].data[(int)(write.offset + i)];
                         }
                         // The offset advances by the unpadded length, so the next chunk's address
                         // is not shifted by padding.
