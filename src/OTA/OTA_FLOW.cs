@@ -693,6 +693,7 @@ namespace OTA
                     {
                         read.code.data.Add(read.data_rx[i]);
                     }
+                    read.offset_rx += read.len;
                     // Chunk data is appended before this check, so the dump below already includes
                     // the last chunk.
                     if (read.offset_tx >= read.code.len)
@@ -704,10 +705,10 @@ namespace OTA
                         string tempstr = null;
                         for (int i = 0; i < read.code.len;i++){                                            
                             
-                            tempstr += (Convert.ToString(read.code.data[i]));
+                            tempstr += (read.code.data[i].ToString("X2"));
                             tempstr += (" ");
                     }
-                    OutLog("读到的数据地址是 0x" + Convert.ToString(read.code.addr));
+                    OutLog("读到的数据地址是 0x" + Convert.ToString(read.code.addr, 16));
                     OutLog("读到的数据长度是 : " + Convert.ToString(read.code.len) + "byte");
                     OutLog("读到的16进制数据 : " + tempstr);
                 }

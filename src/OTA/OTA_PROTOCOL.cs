@@ -8,7 +8,7 @@ namespace OTA
         /// A frame is laid out as A5 5A, a 16-bit little-endian length, the payload, and a CRC-16
         /// (low byte first). The CRC covers the header and the payload.
         /// </summary>
-        public static readonly int PROTOCOL_MAX_LEN = 512;
+        public static readonly int PROTOCOL_MAX_LEN = 1024;
         public static readonly int UART_RXDATA_LEN = PROTOCOL_MAX_LEN;
         public static readonly int PROTOCOL_HEAD1 = 0XA5;
         public static readonly int PROTOCOL_HEAD2 = 0X5A;
@@ -109,7 +109,7 @@ namespace OTA
                     case protocol_rx_step_t.STEP3_LEN2:
                         pRxDataAllLen |= (UInt16)(ch << 8);
                         // Rejects payloads longer than the buffer minus the 4 header and 2 CRC
-                        // bytes (506), so the indexes below stay inside uRxDataBuff.
+                        // bytes (1018), so the indexes below stay inside uRxDataBuff.
                         if (pRxDataAllLen <= (UART_RXDATA_LEN - 6))
                         {
                             uRxDataBuff[3] = ch;

@@ -21,7 +21,7 @@ namespace OTA
                 using (HttpClient client = new HttpClient())
                 {
                     // 发送HTTP请求获取最新版本号
-                    Task<string> mylatestVersionTask = client.GetStringAsync("https://updates.example/link/latest_version.txt");
+                    Task<string> mylatestVersionTask = client.GetStringAsync(LORVEMEX.Properties.Settings.Default.UpdateServer + "latest_version.txt");
                     Task timeoutTask = Task.Delay(TimeSpan.FromSeconds(3));
                     Task completedTask = await Task.WhenAny(mylatestVersionTask, timeoutTask);
 
@@ -69,7 +69,7 @@ namespace OTA
             using (WebClient client = new WebClient())
             {
                 // 下载新版本的.exe文件到本地
-                string downloadUrl = "https://updates.example/link/RenlaRex_LINK.exe";  // 新版本exe文件的下载地址
+                string downloadUrl = LORVEMEX.Properties.Settings.Default.UpdateServer + "RenlaRex_LINK.exe";  // 新版本exe文件的下载地址
                 string filename = "C:\\users\\" + Environment.UserName + "\\Downloads\\RenlaRex_LINK.exe"; // 下载文件的路径
                 client.DownloadFile(downloadUrl, filename);
             }
