@@ -45,8 +45,15 @@ namespace OTA
             }
             catch (IOException ex)
             {
-                OutLog("串口发送失败：" + ex.Message);
+                PortLost(ex);
             }
+        }
+
+        void PortLost(IOException ex)
+        {
+            mPort.Close();
+            button_Open.Text = "打开串口";
+            OutLog("串口异常，已关闭：" + ex.Message);
         }
 
         private void button_Open_Click(object sender, EventArgs e)
@@ -148,15 +155,19 @@ namespace OTA
 
         private void timer1_Tick(object sender, EventArgs e)
         {
-            if (mPort.IsOpen)
+            try
             {
-                byte[] buff = new byte[mPort.BytesToRead];
+                byte[] buff = new byte[mPort.IsOpen ? mPort.BytesToRead : 0];
                 int len = buff.Length == 0 ? 0 : mPort.Read(buff, 0, buff.Length);
                 for (int i = 0; i < len; i++)
                 {
                     mOTA.mProtocol.mUart.WriteRxBuff(buff[i]);
                     mOTA.mProtocol.Data_Analyzer();
                 }
+            }
+            catch (IOException ex)
+            {
+                PortLost(ex);
             }
             mOTA.OTA_Handle();
 
