@@ -45,24 +45,22 @@ namespace OTA
             }
             catch (IOException ex)
             {
-                PortLost(ex);
+                ClosePort("串口异常，已关闭：" + ex.Message);
             }
         }
 
-        void PortLost(IOException ex)
+        void ClosePort(string strLog)
         {
             mPort.Close();
             button_Open.Text = "打开串口";
-            OutLog("串口异常，已关闭：" + ex.Message);
+            OutLog(strLog);
         }
 
         private void button_Open_Click(object sender, EventArgs e)
         {
             if (mPort.IsOpen)
             {
-                mPort.Close();
-                button_Open.Text = "打开串口";
-                OutLog("串口已关闭");
+                ClosePort("串口已关闭");
                 return;
             }
             try
@@ -167,7 +165,7 @@ namespace OTA
             }
             catch (IOException ex)
             {
-                PortLost(ex);
+                ClosePort("串口异常，已关闭：" + ex.Message);
             }
             mOTA.OTA_Handle();
 
