@@ -239,9 +239,9 @@ namespace OTA
                         }
                     }
                     // A new segment starts whenever a record does not begin where the previous one
-                    // ended. last_addr holds only the 16-bit record address, so a gap is detected
-                    // without looking at the base.
-                    if (record.address != last_addr)
+                    // ended. last_addr holds the full address, base included, so data under a new
+                    // base always opens a new segment.
+                    if (base_addr + record.address != last_addr)
                     {
                         if (seg_data.data.Count != 0)
                         {
@@ -262,6 +262,10 @@ namespace OTA
                             seg_sum = 0;
                             seg_data.data.Clear();
                         }
+                        else
+                        {
+                            file_addr = base_addr + record.address;
+                        }
                     }
                     for (int j = 0; j < record.len; j++)
                     {
@@ -270,7 +274,7 @@ namespace OTA
                     // seg_sum grows together with seg_data.data.Count, so len always equals the
                     // stored byte count.
                     seg_sum += record.len;
-                    last_addr = record.address + record.len;
+                    last_addr = base_addr + record.address + record.len;
                 }
             }
             bool status;

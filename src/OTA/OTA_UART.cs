@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 namespace OTA
 {
@@ -16,18 +17,18 @@ namespace OTA
         public byte[] UART_TXBuff = new byte[UART_TXBuffLength];
         public volatile byte[] UART_RXBuff = new byte[UART_RXBuffLength];
         private volatile UInt16 UART_RXBuffCnt;
-        private volatile UInt16 UART_RXBuffNumCnt;
+        private volatile int UART_RXBuffNumCnt;
         private volatile UInt16 UART_ReadRXBuffCnt;
 
         public void WriteRxBuff(byte dat)
         {
+            // When the buffer is full the new byte is dropped, so unread bytes are never
+            // overwritten. The count is shared with the reader, so it changes only atomically.
+            if (UART_RXBuffNumCnt >= UART_RXBuffLength) return;
             UART_RXBuff[UART_RXBuffCnt] = dat;
             UART_RXBuffCnt++;
             if (UART_RXBuffCnt >= UART_RXBuffLength) UART_RXBuffCnt = 0;
-            // When the buffer is full, the write index wraps past the read index and the count
-            // stops growing. This overwrites unread bytes, and the read index does not move, so
-            // the reader is then out of step.
-            if (UART_RXBuffNumCnt < UART_RXBuffLength) UART_RXBuffNumCnt++;
+            Interlocked.Increment(ref UART_RXBuffNumCnt);
         }
 
       
@@ -38,7 +39,7 @@ namespace OTA
             ch = UART_RXBuff[UART_ReadRXBuffCnt];
             UART_ReadRXBuffCnt++;
             if (UART_ReadRXBuffCnt >= UART_RXBuffLength) UART_ReadRXBuffCnt = 0;
-            UART_RXBuffNumCnt--;
+            Interlocked.Decrement(ref UART_RXBuffNumCnt);
             return true;
         }
 

@@ -50,7 +50,11 @@ namespace OTA
         {
             // 比较当前版本号和最新版本号
             Version current = new Version(currentVersion);
-            Version latest = new Version(latestVersion);
+            Version latest;
+            if (!Version.TryParse(latestVersion, out latest))
+            {
+                return false;
+            }
 
             return current < latest;
         }
@@ -64,15 +68,24 @@ namespace OTA
             return result == DialogResult.Yes;
         }
 
-        static void DownloadUpdate()
+        static bool DownloadUpdate()
         {
             using (WebClient client = new WebClient())
             {
                 // 下载新版本的.exe文件到本地
                 string downloadUrl = LORVEMEX.Properties.Settings.Default.UpdateServer + "RenlaRex_LINK.exe";  // 新版本exe文件的下载地址
                 string filename = "C:\\users\\" + Environment.UserName + "\\Downloads\\RenlaRex_LINK.exe"; // 下载文件的路径
-                client.DownloadFile(downloadUrl, filename);
+                try
+                {
+                    client.DownloadFile(downloadUrl, filename);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(string.Format("下载失败：{0}", ex.Message));
+                    return false;
+                }
             }
+            return true;
         }
 
         static void ReplaceOldExeWithNew()
@@ -104,7 +117,8 @@ namespace OTA
 
                     // 重命名文件
                     File.Move(filename, newFilePath);
-                    
+
+                    MessageBox.Show("最新版本已经下载至原路径，请自行打开新的软件");
                 }
                 else
                 {
@@ -115,8 +129,6 @@ namespace OTA
             {
                 MessageBox.Show(string.Format("文件重命名失败：{0}", ex.Message));
             }
-
-            MessageBox.Show("最新版本已经下载至原路径，请自行打开新的软件");
         }
 
         static void RunApplication()
@@ -142,11 +154,16 @@ namespace OTA
                     // 提示用户是否更新
                     if (PromptUserForUpdate())
                     {
-                        // 下载新版本
-                        DownloadUpdate();
-
-                        // 替换旧的.exe文件为新版本
-                        ReplaceOldExeWithNew();
+                        // 下载新版本，下载失败就启动应用程序
+                        if (DownloadUpdate())
+                        {
+                            // 替换旧的.exe文件为新版本
+                            ReplaceOldExeWithNew();
+                        }
+                        else
+                        {
+                            RunApplication();
+                        }
                     }
                     else
                     {

@@ -43,6 +43,10 @@ namespace OTA.Tests
             Assert.Equal(new uint[] { 20, 3 }, code.block_data.Select(seg => seg.len));
             Assert.Equal(Enumerable.Range(0, 20).Select(i => (byte)i), code.block_data[0].data);
             Assert.Equal(new byte[] { 0xAA, 0xBB, 0xCC }, code.block_data[1].data);
+            string[] rebased = { ":020000040802F0", ":10080000000102030405060708090A0B0C0D0E0F70", ":020000040803EF", ":04081000101112139E" };
+            code = new HEX_ANALYSE.code_t();
+            Assert.True(new HEX_ANALYSE(log.Add).GetHexData(rebased, code));
+            Assert.Equal(new uint[] { 0x08020800, 0x08030810 }, code.block_data.Select(seg => seg.addr));
             Assert.Empty(log);
         }
 
@@ -92,6 +96,22 @@ namespace OTA.Tests
             Assert.Equal(!silent, dev.Flow.conn_IsLink);
             Assert.Equal(silent, dev.Flow.Err.Connect_Err);
             Assert.Contains(silent ? "联机超时，请检查！" : "联机成功啦！", dev.Log);
+        }
+
+        [Fact]
+        public void Connect_KeepsANewLinkAfterTheLastWasLost()
+        {
+            Device dev = new Device();
+            dev.Flow.cmd_connect_start = true;
+            dev.Run(20, () => false);
+            dev.Silent = true;
+            dev.Run(1000, () => !dev.Flow.conn_IsLink);
+            Assert.Contains("联机通信中断，请检查！", dev.Log);
+            dev.Silent = false;
+            dev.Flow.cmd_connect_start = true;
+            dev.Run(500, () => false);
+            Assert.True(dev.Flow.conn_IsLink);
+            Assert.Single(dev.Log, "联机通信中断，请检查！");
         }
 
         [Fact]
