@@ -332,7 +332,7 @@ namespace OTA
                
                 if (conn.isLink && conn.tick % 200 == 0 && conn.tick > 0)
                 {
-                    // Over_Time is reset only by a keep-alive reply. With Send_Flag true and two
+                    // Over_Time is reset only by a connect reply. With Send_Flag true and two
                     // keep-alives sent without an answer, the else branch declares the link lost.
                     if (conn.Send_Flag ==false || conn.Over_Time < 2)
                     {
