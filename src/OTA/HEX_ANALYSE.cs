@@ -1,8 +1,5 @@
-using System.Windows.Forms;
-
 using System;
 using System.Collections.Generic;
-using System.Linq;
 namespace OTA
 {
     public class HEX_ANALYSE
@@ -48,12 +45,11 @@ namespace OTA
             record = new HexRecord_t();
             //:020000040800F2
             //:020000040801F1
-            string temp_data = data_in;
-            byte[] temp = new byte[temp_data.Length / 2];
-            bool loadout = true;
-            for (int i = 0; i < temp_data.Length; i += 2)
+            byte[] temp = new byte[data_in.Length / 2];
+            bool isHex = true;
+            for (int i = 0; i < data_in.Length; i += 2)
             {
-                string str1 = temp_data.Substring(i, 2);
+                string str1 = data_in.Substring(i, 2);
                 try
                 {
                     byte b = Convert.ToByte(str1, 16);
@@ -61,14 +57,14 @@ namespace OTA
                 }
                 catch
                 {
-                    loadout = false;
+                    isHex = false;
                 }
-                if (!loadout)
+                if (!isHex)
                 {
                     break;
                 }
             }
-            if (!loadout)
+            if (!isHex)
             {
                 return "行数据内容不是16进制错误 ";
             }
@@ -87,7 +83,7 @@ namespace OTA
                 checksum = (byte)(checksum + temp[i]);//C#不允许byte+int=byte,所以强行变换类型
             }
             checksum = (byte)((~checksum) + 1);
-            if (checksum != temp.ElementAt(count - 1))
+            if (checksum != temp[count - 1])
             {//校验和不通过
                 return "行校验不通过错误 ";
             }
@@ -99,7 +95,7 @@ namespace OTA
             }
             record.address = address;
             record.type = type;
-            record.len = (UInt16)len;
+            record.len = len;
             for (int i = 4; i < count - 1; i++)
             {
                 record.data.Add(temp[i]);
