@@ -153,10 +153,9 @@ namespace OTA
         /// </summary>
         public void receiveProtocolData(byte[] buff, int len)
         {
-            byte[] pBuff = buff;
-            byte cmd = (byte)(pBuff[0] & 0x3F);
+            byte cmd = (byte)(buff[0] & 0x3F);
 
-            if ((pBuff[0] & 0x80) != 0)
+            if ((buff[0] & 0x80) != 0)
             {
                 OutLog("下位机回复指令错误!!");
             }
@@ -166,7 +165,7 @@ namespace OTA
                 {
                     // Action codes arrive big-endian, while addresses and lengths in the other
                     // replies are little-endian.
-                    UInt16 action = (UInt16)(((UInt16)pBuff[1] << 8) | ((UInt16)pBuff[2]));
+                    UInt16 action = (UInt16)((buff[1] << 8) | buff[2]);
                     
 
                     if (action == ACTION_CONNECT)
@@ -200,26 +199,26 @@ namespace OTA
                     erase.isRx = true;
                     // Bytes 1..4 give the erased block address, little-endian. Handle_Erase
                     // compares it with the block it requested.
-                    erase.addr_rx = (UInt32)(((UInt32)pBuff[4] << 24) | ((UInt32)pBuff[3] << 16) | ((UInt32)pBuff[2] << 8) | ((UInt32)pBuff[1]));
+                    erase.addr_rx = ((UInt32)buff[4] << 24) | ((UInt32)buff[3] << 16) | ((UInt32)buff[2] << 8) | buff[1];
                 }
                 else if (cmd == CMD_FLASH_WRITE && len==8)
                 {
                     
                     write.isRx = true;
-                    write.addr_rx = (UInt32)(((UInt32)pBuff[4] << 24) | ((UInt32)pBuff[3] << 16) | ((UInt32)pBuff[2] << 8) | ((UInt32)pBuff[1]));
-                    write.len_rx = (UInt32)(((UInt32)pBuff[6] << 8) | ((UInt32)pBuff[5]));
-                    write.ret = pBuff[7];
+                    write.addr_rx = ((UInt32)buff[4] << 24) | ((UInt32)buff[3] << 16) | ((UInt32)buff[2] << 8) | buff[1];
+                    write.len_rx = (UInt32)((buff[6] << 8) | buff[5]);
+                    write.ret = buff[7];
                 }
                 else if (cmd == CMD_FLASH_READ && len > 7)
                 {
 
                     read.isRx = true;
-                    read.addr_rx = (UInt32)(((UInt32)pBuff[4] << 24) | ((UInt32)pBuff[3] << 16) | ((UInt32)pBuff[2] << 8) | ((UInt32)pBuff[1]));
-                    read.len_rx = (UInt32)(((UInt32)pBuff[6] << 8) | ((UInt32)pBuff[5]));
+                    read.addr_rx = ((UInt32)buff[4] << 24) | ((UInt32)buff[3] << 16) | ((UInt32)buff[2] << 8) | buff[1];
+                    read.len_rx = (UInt32)((buff[6] << 8) | buff[5]);
                     // Copies everything after the 7-byte header. Since buff is the exact payload,
                     // this is len - 7 bytes. The amount must fit in data_rx
                     // (DATA_SECTION_MAX_LEN).
-                    Array.Copy(pBuff, 7, read.data_rx, 0, buff.Length - 7);
+                    Array.Copy(buff, 7, read.data_rx, 0, buff.Length - 7);
                 }
                 else
                 {
@@ -352,7 +351,6 @@ namespace OTA
                         conn.tick = 0;
                         conn.isWork = false;
                         conn.isLink = false;
-                        conn.tick = 0;
 
                         OutLog("联机通信中断，请检查！");
 

@@ -102,7 +102,7 @@ namespace OTA
                         }
                         break;
                     case protocol_rx_step_t.STEP3_LEN1:
-                        pRxDataAllLen = (UInt16)ch;
+                        pRxDataAllLen = ch;
                         uRxDataBuff[2] = ch;
                         RxStep = protocol_rx_step_t.STEP3_LEN2;
                         break;
@@ -135,7 +135,7 @@ namespace OTA
                     case protocol_rx_step_t.STEP5_CRC1:
                         // The CRC is computed when the first CRC byte arrives, over the header and
                         // payload received so far, and it is kept for checking the second byte.
-                        uRxDataCrc16 = Check_Crc16(uRxDataBuff, (UInt16)(pRxDataAllLen + 4));
+                        uRxDataCrc16 = Check_Crc16(uRxDataBuff, pRxDataAllLen + 4);
                         if (ch == (byte)(uRxDataCrc16 & 0x00ff))
                         {
                             uRxDataBuff[4 + pRxDataAllLen] = ch;
@@ -191,7 +191,7 @@ namespace OTA
         /// </summary>
         public void Data_Send(byte[] buff,UInt16 len)
         {
-            byte[] Send_Data = new byte[len + 1 + 4+1];
+            byte[] Send_Data = new byte[len + 6];
 
             Send_Data[0] = (byte)PROTOCOL_HEAD1;
             Send_Data[1] = (byte)PROTOCOL_HEAD2;
@@ -200,7 +200,7 @@ namespace OTA
             Array.Copy(buff, 0, Send_Data, 4, buff.Length);
 
             // len+4 bytes are covered: the two header bytes, the two length bytes and the payload.
-            int crc = Check_Crc16(Send_Data,len+1 + 3);
+            int crc = Check_Crc16(Send_Data, len + 4);
 
             Send_Data[len + 4] = (byte)crc;
             Send_Data[len + 5] = (byte)(crc >> 8);
