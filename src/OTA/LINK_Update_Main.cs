@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace OTA
 {
@@ -46,7 +45,6 @@ namespace OTA
         public UpgradeInfo(HEX_ANALYSE.code_t hex, porg_info table)
         {
             this.m_hex = hex;
-            this.m_prog_info = new porg_info();
             this.m_prog_info = table;
             info_buffer = new byte[1024];
             m_prog_info.header = 0xa0b1c3d4;

@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using System;
 using System.Net.Http;
 using System.IO;
@@ -21,13 +20,13 @@ namespace OTA
                 using (HttpClient client = new HttpClient())
                 {
                     // 发送HTTP请求获取最新版本号
-                    Task<string> mylatestVersionTask = client.GetStringAsync(LORVEMEX.Properties.Settings.Default.UpdateServer + "latest_version.txt");
+                    Task<string> latestVersionTask = client.GetStringAsync(LORVEMEX.Properties.Settings.Default.UpdateServer + "latest_version.txt");
                     Task timeoutTask = Task.Delay(TimeSpan.FromSeconds(3));
-                    Task completedTask = await Task.WhenAny(mylatestVersionTask, timeoutTask);
+                    Task completedTask = await Task.WhenAny(latestVersionTask, timeoutTask);
 
-                    if (completedTask == mylatestVersionTask)
+                    if (completedTask == latestVersionTask)
                     {
-                        latestVersion = mylatestVersionTask.Result;
+                        latestVersion = latestVersionTask.Result;
                     }
                 }
 
@@ -93,10 +92,10 @@ namespace OTA
             // 获取当前应用程序的路径
             Assembly assembly = Assembly.GetExecutingAssembly();
             string currentPath = assembly.Location;
-            string cupath = Path.GetDirectoryName(currentPath);
+            string currentDirectory = Path.GetDirectoryName(currentPath);
             // 获取新版本的.exe文件路径
             string filename = "C:\\users\\" + Environment.UserName + "\\Downloads\\RenlaRex_LINK.exe";
-            string newPath = (cupath + "\\RenlaRex_LINK上位机_V" + NewVersion + ".exe");
+            string newPath = (currentDirectory + "\\RenlaRex_LINK上位机_V" + NewVersion + ".exe");
 
             // 删除旧版本的.exe文件
             if (File.Exists(newPath))
