@@ -246,7 +246,6 @@ namespace OTA
                             // The clone is stored because seg_data is cleared and refilled for the
                             // next segment.
                             hex_data.block_data.Add(seg_data.DeepClone());
-                            file_addr = base_addr + record.address;
                             file_sum += 1;
                             // Reaching OTA_MAX_BLOCK breaks out of the loop, so the whole file is
                             // reported as failed rather than truncated.
@@ -258,10 +257,7 @@ namespace OTA
                             seg_sum = 0;
                             seg_data.data.Clear();
                         }
-                        else
-                        {
-                            file_addr = base_addr + record.address;
-                        }
+                        file_addr = base_addr + record.address;
                     }
                     for (int j = 0; j < record.len; j++)
                     {

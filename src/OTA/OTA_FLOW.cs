@@ -171,21 +171,15 @@ namespace OTA
                     if (action == ACTION_CONNECT)
                     {
                         conn.tick = 0;
-                        // The first connect reply marks the link up with no keep-alive missed.
-                        // Later replies count as keep-alive answers and reset the missed-reply
-                        // count.
+                        // The first connect reply marks the link up. Every reply, the first one
+                        // included, counts as a keep-alive answer and resets the missed-reply count.
                         if (conn.isLink==false)
                         {                           
                             OutLog("联机成功啦！");
                             conn.isLink = true;
-                            conn.Send_Flag = false;
-                            conn.Over_Time = 0;
                         }
-                        else
-                        {
-                            conn.Send_Flag = false;
-                            conn.Over_Time = 0;
-                        }
+                        conn.Send_Flag = false;
+                        conn.Over_Time = 0;
                         
                     }
                     else if(action == ACTION_FINISH)
